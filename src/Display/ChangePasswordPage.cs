@@ -1,12 +1,10 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using BelneVel.HMI.Console.Keyboard.Input;
 using BelneVel.KRCModel.Commands;
 using BelneVel.KrcSecurity;
 using BelneVel.KrcSecurity.AuthenticationManager;
 using BelneVel.PlugIn;
-using BelneVel.UI;
 
 namespace BelneVel.LogOn.Display
 {
@@ -76,15 +74,15 @@ namespace BelneVel.LogOn.Display
 		/// </summary>
 		private void InitializeComponent()
 		{
-			this.textBoxDomain = new BelneVel.UI.EasySelectTextBox();
+			this.textBoxDomain = new EasySelectTextBox();
 			this.labelDomain = new System.Windows.Forms.Label();
-			this.textBoxOldPassword = new BelneVel.UI.EasySelectTextBox();
+			this.textBoxOldPassword = new EasySelectTextBox();
 			this.labelOldPassword = new System.Windows.Forms.Label();
-			this.textBoxUserName = new BelneVel.UI.EasySelectTextBox();
+			this.textBoxUserName = new EasySelectTextBox();
 			this.labelUser = new System.Windows.Forms.Label();
-			this.textBoxNewPassword = new BelneVel.UI.EasySelectTextBox();
+			this.textBoxNewPassword = new EasySelectTextBox();
 			this.labelNewPassword = new System.Windows.Forms.Label();
-			this.textBoxConfirmNewPassword = new BelneVel.UI.EasySelectTextBox();
+			this.textBoxConfirmNewPassword = new EasySelectTextBox();
 			this.labelConfirmNewPassword = new System.Windows.Forms.Label();
 			this.labelInfo = new System.Windows.Forms.Label();
 			this.SuspendLayout();

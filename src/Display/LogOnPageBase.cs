@@ -113,7 +113,7 @@ namespace BelneVel.LogOn.Display
 		protected SoftKeyButton CreateSK( LogonDisplay.MP mp, short userMode )
 		{
 			// The key is "<ModuleName>#sk<enum member name>". For a module named LogonDisplay,
-			// MP.ShowLogonPage gives "LogonDisplay#skShowLogonPage".
+			// MP.LogOnAnnouncedUser gives "LogonDisplay#skLogOnAnnouncedUser".
 			string buttonText = string.Format( "{0}#sk{1}", this.TheIPlugIn.ModuleName, mp );
 			// The MP value becomes the command key, and the plugin name becomes this plugin's
 			// Name. CreateSKInfo relies on both to choose a help text.
@@ -187,25 +187,22 @@ namespace BelneVel.LogOn.Display
 				// The key is compared as a short because CreateSK stored (short)mp.
 				switch( (short)sk.Command.Key )
 				{
-					case (short)LogonDisplay.MP.ShowLogonPage:
-						return Resource.GetString( ResourceKey.LogonHelp, this.TranslateButtonText( sk ) );
+					case (short)LogonDisplay.MP.LogOnAnnouncedUser:
+						return Resource.GetString( ResourceKey.CmdInfoLogOnAnnouncedUser, this.TranslateButtonText( sk ) );
 
-					case (short)LogonDisplay.MP.ShowChangePasswordPage:
-						return Resource.GetString( ResourceKey.ChangePasswordHelp, this.TranslateButtonText( sk ) );
+					case (short)LogonDisplay.MP.ChangePassword:
+						return Resource.GetString( ResourceKey.CmdInfoChangePassword, this.TranslateButtonText( sk ) );
 
-					case (short)LogonDisplay.MP.ShowDefaultUserLogonPage:
-						return Resource.GetString( ResourceKey.LogonDefaultUserHelp, this.TranslateButtonText( sk ) );
+					case (short)LogonDisplay.MP.LogOnDefaultUser:
+						return Resource.GetString( ResourceKey.CmdInfoLogOnDefaultUser, this.TranslateButtonText( sk ) );
 
-					case (short)LogonDisplay.MP.LogonDefaultUser:
-						return Resource.GetString( ResourceKey.LogonDefaultUser, this.TranslateButtonText( sk ) );
+					case (short)LogonDisplay.MP.LockSystem:
+						return Resource.GetString( ResourceKey.CmdInfoLockSystem, this.TranslateButtonText( sk ) );
 
-					case (short)LogonDisplay.MP.LockController:
-						return Resource.GetString( ResourceKey.LockHelp, this.TranslateButtonText( sk ) );
+					case (short)LogonDisplay.MP.LogOff:
+						return Resource.GetString( ResourceKey.CmdInfoLogOff, this.TranslateButtonText( sk ) );
 
-					case (short)LogonDisplay.MP.ManageRobots:
-						return Resource.GetString( ResourceKey.ManageRobotsHelp, this.TranslateButtonText( sk ) );
-
-					// MP keys without a case here, such as SolveLogonProblem, produce no help
+					// MP keys without a case here, such as LogOnInteractiv, produce no help
 					// line.
 					default:
 						break;
@@ -217,17 +214,17 @@ namespace BelneVel.LogOn.Display
 				switch( sk.ButtonText )
 				{
 					case "SoftKeyBar#OK":
-						return Resource.GetString( ResourceKey.SoftkeyOk, this.TranslateButtonText( sk ) );
+						return Resource.GetString( ResourceKey.CmdInfoOK, this.TranslateButtonText( sk ) );
 					case "SoftKeyBar#Continue":
-						return Resource.GetString( ResourceKey.SoftkeyContinue, this.TranslateButtonText( sk ) );
+						return Resource.GetString( ResourceKey.CmdInfoContinue, this.TranslateButtonText( sk ) );
 					case "SoftKeyBar#Close":
-						return Resource.GetString( ResourceKey.SoftkeyClose, this.TranslateButtonText( sk ) );
+						return Resource.GetString( ResourceKey.CmdInfoClose, this.TranslateButtonText( sk ) );
 					case "SoftKeyBar#Cancel":
-						return Resource.GetString( ResourceKey.SoftkeyCancel, this.TranslateButtonText( sk ) );
+						return Resource.GetString( ResourceKey.CmdInfoCancel, this.TranslateButtonText( sk ) );
 					case "SoftKeyBar#Apply":
-						return Resource.GetString( ResourceKey.SoftkeyApply, this.TranslateButtonText( sk ) );
+						return Resource.GetString( ResourceKey.CmdInfoApply, this.TranslateButtonText( sk ) );
 					case "LogonDisplay#skLogOn":
-						return Resource.GetString( ResourceKey.SoftkeyLogOn, this.TranslateButtonText( sk ) );
+						return Resource.GetString( ResourceKey.CmdInfoLogOn, this.TranslateButtonText( sk ) );
 					default:
 						break;
 				}

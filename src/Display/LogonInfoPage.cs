@@ -1,11 +1,9 @@
 using System;
 using System.Windows.Forms;
-using BelneVel.HMI.Console.Keyboard.Input;
 using BelneVel.KRCModel.Commands;
 using BelneVel.KrcSecurity;
 using BelneVel.KrcSecurity.AuthenticationManager;
 using BelneVel.PlugIn;
-using BelneVel.UI;
 
 namespace BelneVel.LogOn.Display
 {
@@ -72,7 +70,7 @@ namespace BelneVel.LogOn.Display
 		/// </summary>
 		private void InitializeComponent()
 		{
-			this.userInfoControl1 = new BelneVel.UI.UserInfoControl();
+			this.userInfoControl1 = new UserInfoControl();
 			this.labelInfo = new System.Windows.Forms.Label();
 			this.SuspendLayout();
 			// 
@@ -142,17 +140,17 @@ namespace BelneVel.LogOn.Display
 			{
 				if( AuthenticationManager.Instance.IsDefaultLogonAllowed )
 				{
-					sk.SetButton( 0, CreateSK( LogonDisplay.MP.ShowDefaultUserLogonPage,	(short)0) );
+					sk.SetButton( 0, CreateSK( LogonDisplay.MP.LogOnDefaultUser,	(short)0) );
 				}
 
 				if( AuthenticationManager.Instance.AnnouncedUser != null )
 				{
-					sk.SetButton( 3, this.CreateSK( LogonDisplay.MP.ShowLogonPage, 0) );
+					sk.SetButton( 3, this.CreateSK( LogonDisplay.MP.LogOnAnnouncedUser, 0) );
 				}
 
 				if( AuthenticationManager.Instance.IsInteractivLogonAllowed )
 				{
-					sk.SetButton( 5, CreateSK( LogonDisplay.MP.SolveLogonProblem, (short)0 ) );
+					sk.SetButton( 5, CreateSK( LogonDisplay.MP.LogOnInteractiv, (short)0 ) );
 				}
 			}
 			else
@@ -162,18 +160,18 @@ namespace BelneVel.LogOn.Display
 					// Slot 0 is left empty when the default user is already logged on.
 					if( !AuthenticationManager.Instance.IsDefaultUser( AuthenticationManager.Instance.CurrentUser ) )
 					{
-						sk.SetButton( 0, CreateSK( LogonDisplay.MP.ShowDefaultUserLogonPage, (short)0 ) );
+						sk.SetButton( 0, CreateSK( LogonDisplay.MP.LogOnDefaultUser, (short)0 ) );
 					}
 				}
 				else
 				{
 					// When default logon is not allowed, slot 0 logs on the default user directly,
 					// using user mode 10 and not 0.
-					sk.SetButton( 0, CreateSK( LogonDisplay.MP.LogonDefaultUser, 10 ) );
+					sk.SetButton( 0, CreateSK( LogonDisplay.MP.LogOnDefaultUser, 10 ) );
 				}
 
-				// Close (slot 6) and ManageRobots (slot 2) appear only while the controller is
-				// unlocked. ManageRobots is never offered to the default user.
+				// Close (slot 6) and LogOff (slot 2) appear only while the controller is
+				// unlocked. LogOff is never offered to the default user.
 				if( !AuthenticationManager.Instance.IsLocked )
 				{
 					if( AuthenticationManager.Instance.CurrentUser != null )
@@ -182,19 +180,19 @@ namespace BelneVel.LogOn.Display
 
 						if( !AuthenticationManager.Instance.IsDefaultUser( AuthenticationManager.Instance.CurrentUser ) )
 						{
-							sk.SetButton( 2, CreateSK( LogonDisplay.MP.ManageRobots, 0 ) );
+							sk.SetButton( 2, CreateSK( LogonDisplay.MP.LogOff, 0 ) );
 						}
 					}
 				}
 
 				if( AuthenticationManager.Instance.AnnouncedUser != null )
 				{
-					sk.SetButton( 3, this.CreateSK( LogonDisplay.MP.ShowLogonPage, 0 ) );
+					sk.SetButton( 3, this.CreateSK( LogonDisplay.MP.LogOnAnnouncedUser, 0 ) );
 				}
 
 				if( AuthenticationManager.Instance.IsInteractivLogonAllowed )
 				{
-					sk.SetButton( 5, CreateSK( LogonDisplay.MP.SolveLogonProblem, (short)0 ) );
+					sk.SetButton( 5, CreateSK( LogonDisplay.MP.LogOnInteractiv, (short)0 ) );
 				}
 			}
 

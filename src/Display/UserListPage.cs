@@ -3,8 +3,6 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Text;
 using System.Windows.Forms;
-using BelneVel.KRCModel.Resources;
-using BelneVel.GlobalResources;
 using BelneVel.KRCModel.Commands;
 using BelneVel.KrcSecurity;
 using BelneVel.KrcSecurity.AuthenticationManager;
@@ -193,7 +191,7 @@ namespace BelneVel.LogOn.Display
             if( !Visible )
                 return;
 
-            // The Cancel key is left out when the selected role signs in with its password
+            // The ChangePassword key is left out when the selected role signs in with its password
             // automatically.
             UserInformation selectedUser = listBoxRoles.SelectedValue as UserInformation;
 
@@ -202,15 +200,15 @@ namespace BelneVel.LogOn.Display
 
             if( AuthenticationManager.Instance.IsDefaultLogonAllowed )
             {
-                sb.SetButton( 0, this.CreateSK( LogonDisplay.MP.SINUMERIK, 0 ) );
+                sb.SetButton( 0, this.CreateSK( LogonDisplay.MP.LogOnDefaultUser, 0 ) );
             }
             if( selectedUser == null || selectedUser.UsePasswordAutomaticaly == false )
             {
-                sb.SetButton( 1, this.CreateSK( LogonDisplay.MP.CANCEL, 0 ) );//1:CANCEL
+                sb.SetButton( 1, this.CreateSK( LogonDisplay.MP.ChangePassword, 0 ) );//1:ChangePassword
             }
 
-            sb.SetButton( 5, CreateSK( LogonDisplay.RenamedHmiMP.Finish, 0 ) ); //5:Finish
-            sb.SetButton( 6, CreateSK( LogonDisplay.HmiMP.PAGE_UP, 0 ) ); //6:PagUp
+            sb.SetButton( 5, CreateSK( LogonDisplay.RenamedHmiMP.LogOn, 0 ) ); //5:LogOn
+            sb.SetButton( 6, CreateSK( LogonDisplay.HmiMP.Cancel, 0 ) ); //6:Cancel
 
             // Now set softkeys to PlugIn's SoftKeyBar.
             SetSoftKeyBar( sb );
@@ -398,7 +396,7 @@ namespace BelneVel.LogOn.Display
                 ShowSystemInfo();
             }
             // The plug-in is told of every selection, even null. The soft keys are rebuilt because
-            // the Cancel key depends on the role.
+            // the ChangePassword key depends on the role.
             this.TheLogOnPlugIn.CurrentlySelectedUser = selectedUser;
             this.CreateSoftKeyBar();
         }

@@ -3,8 +3,6 @@ using System.Drawing;
 using System.ComponentModel;
 using System.Text;
 using System.Windows.Forms;
-using BelneVel.KRCModel.Resources;
-using BelneVel.GlobalResources;
 using BelneVel.KRCModel.Commands;
 using BelneVel.KrcSecurity;
 using BelneVel.KrcSecurity.AuthenticationManager;
@@ -231,13 +229,13 @@ namespace BelneVel.LogOn.Display
             // Slot 0 stays empty unless default logon is allowed.
             if( AuthenticationManager.Instance.IsDefaultLogonAllowed )
             {
-                sb.SetButton( 0, this.CreateSK( LogonDisplay.MP.SINUMERIK, 0 ) );
+                sb.SetButton( 0, this.CreateSK( LogonDisplay.MP.LogOnDefaultUser, 0 ) );
             }
 
-            sb.SetButton( 1, this.CreateSK( LogonDisplay.MP.CANCEL, 0 ) );//1:CANCEL
+            sb.SetButton( 1, this.CreateSK( LogonDisplay.MP.ChangePassword, 0 ) );//1:ChangePassword
 
-            sb.SetButton( 5, CreateSK( LogonDisplay.RenamedHmiMP.Finish, 0 ) ); //5:Finish
-            sb.SetButton( 6, CreateSK( LogonDisplay.HmiMP.PAGE_UP, 0 ) ); //6:PagUp
+            sb.SetButton( 5, CreateSK( LogonDisplay.RenamedHmiMP.LogOn, 0 ) ); //5:LogOn
+            sb.SetButton( 6, CreateSK( LogonDisplay.HmiMP.Cancel, 0 ) ); //6:Cancel
 
             // Now set softkeys to PlugIn's SoftKeyBar.
             SetSoftKeyBar( sb );

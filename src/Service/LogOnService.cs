@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
-using BelneVel.ExceptionHandling;
 using BelneVel.KCPKeyHandling;
 using BelneVel.KrcSecurity.AuthenticationManager;
 using BelneVel.KRCModel;

@@ -36,6 +36,7 @@ namespace BelneVel.LogOn.Service.PowerStateMonitoring
             // and is never shown or listed in the taskbar.
             createParams.ExStyle = WS_EX_TOOLWINDOW;
             createParams.Style = WS_POPUP;
+            createParams.Caption = string.Empty;
             // In this path the handle field stays zero.
             CreateHandle( createParams );
 
