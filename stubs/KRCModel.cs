@@ -172,16 +172,14 @@ namespace BelneVel.KRCModel.Messages
 
         internal MessageCenter owner;
 
-        internal MessageData(MessageTypes type, string module, string key, string text)
+        internal MessageData(MessageTypes type, string key, string text)
         {
             MessageType = type;
-            Module = module;
             Key = key;
             Text = text;
         }
 
         public MessageTypes MessageType { get; private set; }
-        public string Module { get; private set; }
         public string Key { get; private set; }
         public string Text { get; private set; }
 
@@ -208,7 +206,7 @@ namespace BelneVel.KRCModel.Messages
     public class DialogData : MessageData
     {
         internal DialogData(string module, string key, string[] answers)
-            : base(MessageTypes.Dialog, module, key, new LanguageResources(module).GetString(key))
+            : base(MessageTypes.Dialog, key, new LanguageResources(module).GetString(key))
         {
             Answers = answers;
             Answer = -1;
@@ -246,7 +244,7 @@ namespace BelneVel.KRCModel.Messages
 
         public MessageData CreateMessage(MessageData.MessageTypes type, string source, int id, string module, string key, string[] parameter, bool[] translate, DateTime time)
         {
-            return new MessageData(type, module, key, new LanguageResources(module).GetString(key, parameter, translate));
+            return new MessageData(type, key, new LanguageResources(module).GetString(key, parameter, translate));
         }
 
         public MessageData Add(MessageData message)
@@ -285,14 +283,12 @@ namespace BelneVel.KRCModel.LogBook
 
         public enum LogTypes { Event }
 
-        internal LogData(string key, string shortText, string text)
+        internal LogData(string shortText, string text)
         {
-            Key = key;
             ShortText = shortText;
             Text = text;
         }
 
-        public string Key { get; private set; }
         public string ShortText { get; private set; }
         public string Text { get; private set; }
     }
@@ -312,7 +308,7 @@ namespace BelneVel.KRCModel.LogBook
         public LogData CreateLog(LogData.LogClasses logClass, LogData.LogTypes logType, string source, uint id, string module, string key, string shortKey, string[] parameter, bool[] translate, string text1, string text2, DateTime time)
         {
             LanguageResources texts = new LanguageResources(module);
-            return new LogData(key, texts.GetString(shortKey, parameter, translate), texts.GetString(key, parameter, translate));
+            return new LogData(texts.GetString(shortKey, parameter, translate), texts.GetString(key, parameter, translate));
         }
 
         public void Add(LogData log)
