@@ -237,10 +237,15 @@ namespace BelneVel.LogOn.Display
         return;
       }
 
-      if(null == currentUser)
-        return;
-
       groupBoxLogonInfo.Text = Resource.GetString(ResourceKey.LogonInformationLabel);
+
+      if(null == currentUser)
+      {
+        labelUser.Text = Resource.GetString(ResourceKey.NoCurrentUserInfo);
+        labelLogonTime.Text = string.Empty;
+        labelExternalLogon.Text = string.Empty;
+        return;
+      }
 
       // The default user gets its own text with only the display name, whatever shortForm says.
       if(currentUser != null && AuthenticationManager.Instance.IsDefaultUser(currentUser))

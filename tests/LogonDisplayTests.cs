@@ -224,6 +224,8 @@ namespace BelneVel.LogOn.Tests
                     Assert.Null(Host.Manager.CurrentUser);
                     Assert.Equal(Page.LogonInfo, host.ShownPage);
                     Assert.Equal("", host.SoftKeys[6]);
+                    Assert.Equal("Nobody is logged on.", host.Find<Label>("labelUser").Text);
+                    Assert.Equal("", host.Find<Label>("labelLogonTime").Text);
                 });
             });
         }
