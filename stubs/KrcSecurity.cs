@@ -306,7 +306,7 @@ namespace BelneVel.KrcSecurity.AuthenticationManager
 
         /// <summary>
         /// A domain other than this machine, an unknown name, a wrong password or the current
-        /// user again is refused.
+        /// user again while unlocked is refused; while locked, that user's log-on unlocks.
         /// </summary>
         public void LogonUser(bool interactive, string name, string password, string domain)
         {
@@ -323,7 +323,7 @@ namespace BelneVel.KrcSecurity.AuthenticationManager
             {
                 throw new KrcSecurityException(user, KrcSecurityException.ExceptionTypes.InvalidUserPassword);
             }
-            if (user == currentUser)
+            if (user == currentUser && !IsLocked)
             {
                 throw new KrcSecurityException(user, KrcSecurityException.ExceptionTypes.LoggedOnOffConflict);
             }

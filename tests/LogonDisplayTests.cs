@@ -252,6 +252,18 @@ namespace BelneVel.LogOn.Tests
                 Assert.False(Host.Manager.IsLocked);
                 Assert.Equal(DisplayStyleFlags.Standard, host.Window.DisplayStyle);
                 Assert.Null(host.ShownPage);
+
+                // A locked user unlocks by logging on again with the own password.
+                LogOn("expert", "secret");
+                host.Command(LogonDisplay.MP.LockSystem);
+                Assert.True(host.Sent("stateSystemLocked"));
+                host.PressSoftKey(5);
+                Select(host, 1);
+                host.PressSoftKey(5);
+                Accept(host, null, "textBoxPassword", "secret");
+                Assert.False(Host.Manager.IsLocked);
+                Assert.Equal("expert", Host.Manager.CurrentUser.Name);
+                Assert.False(host.Sent("stateSystemLocked"));
             }));
         }
 
