@@ -34,6 +34,11 @@ namespace BelneVel.LogOn.Tests
             "<User Name='admin' DBName='Administrator' Level='30' Password='admin' DefaultUserAfterDeviceRemoved='true' />" +
             "</KrcSecurity>";
 
+        /// <summary>
+        /// Users with a lease of one second.
+        /// </summary>
+        public static readonly string ShortLease = Users.Replace("LeaseSeconds='60'", "LeaseSeconds='1'");
+
         private static readonly BlockingCollection<Action> work = StartUiThread();
 
         public readonly HmiWindow Window = new HmiWindow();
@@ -102,6 +107,11 @@ namespace BelneVel.LogOn.Tests
                 Thread.Sleep(5);
             }
             while (DateTime.Now < end);
+        }
+
+        public static void LogOn(string name, string password)
+        {
+            Manager.LogonUser(true, name, password, Environment.MachineName);
         }
 
         public void Invoke(string module, short key, object parameter = null)

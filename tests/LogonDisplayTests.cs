@@ -127,7 +127,7 @@ namespace BelneVel.LogOn.Tests
                 Assert.Equal(Lines("Choose a user and log on to change the current log-on.", "", "\"Close\" closes this display."), host.Find<Label>("labelInfo").Text);
 
                 host.Hmi(5002);
-                LogOn("expert", "secret");
+                Host.LogOn("expert", "secret");
                 Host.Manager.AnnounceWellKnownUserId("4660");
                 Open(host);
                 DateTime time = Host.Manager.CurrentUser.LogonTime;
@@ -153,12 +153,12 @@ namespace BelneVel.LogOn.Tests
             {
                 With(Host.Users, host =>
                 {
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     host.Command(LogonDisplay.MP.LogOnDefaultUser);
                     Assert.Equal("operator", Host.Manager.CurrentUser.Name);
                     Assert.Null(host.ShownPage);
 
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     host.Command(LogonDisplay.MP.LogOnInteractiv);
                     host.PressSoftKey(0);
                     Assert.Equal("operator", Host.Manager.CurrentUser.Name);
@@ -166,7 +166,7 @@ namespace BelneVel.LogOn.Tests
                 });
                 With(NoDefault, host =>
                 {
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     host.Command(LogonDisplay.MP.LogOnDefaultUser);
                     Assert.Equal("expert", Host.Manager.CurrentUser.Name);
                     Assert.Equal(Page.LogonInfo, host.ShownPage);
@@ -201,7 +201,7 @@ namespace BelneVel.LogOn.Tests
             {
                 With(Host.Users, host =>
                 {
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     host.Command(LogonDisplay.MP.LogOff);
                     Assert.Equal("dlgAreYouSureToLogoff", host.Messages.Last().Key);
                     Answer(host, 1, "No");
@@ -217,7 +217,7 @@ namespace BelneVel.LogOn.Tests
                 });
                 With(NoDefault, host =>
                 {
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     host.Command(LogonDisplay.MP.LogOnInteractiv);
                     host.Command(LogonDisplay.MP.LogOff);
                     Answer(host, 0, "Log off");
@@ -233,9 +233,9 @@ namespace BelneVel.LogOn.Tests
         [Fact]
         public void LockTheSystem()
         {
-            Host.Run(() => With(Host.Users.Replace("LeaseSeconds='60'", "LeaseSeconds='1'"), host =>
+            Host.Run(() => With(Host.ShortLease, host =>
             {
-                LogOn("expert", "secret");
+                Host.LogOn("expert", "secret");
                 host.Command(LogonDisplay.MP.LockSystem);
                 Assert.True(Host.Manager.IsLocked);
                 Assert.Equal(Page.LogonInfo, host.ShownPage);
@@ -254,7 +254,7 @@ namespace BelneVel.LogOn.Tests
                 Assert.Null(host.ShownPage);
 
                 // A locked user unlocks by logging on again with the own password.
-                LogOn("expert", "secret");
+                Host.LogOn("expert", "secret");
                 host.Command(LogonDisplay.MP.LockSystem);
                 Assert.True(host.Sent("stateSystemLocked"));
                 host.PressSoftKey(5);
@@ -308,7 +308,7 @@ namespace BelneVel.LogOn.Tests
         {
             Host.Run(() => With(Host.Users, host =>
             {
-                LogOn("expert", "secret");
+                Host.LogOn("expert", "secret");
                 Open(host);
                 Assert.Equal("Close", host.SoftKeys[6]);
                 Host.Manager.LogOff();
@@ -333,7 +333,7 @@ namespace BelneVel.LogOn.Tests
                 ListBox list = host.Find<ListBox>("listBoxRoles");
                 Assert.Equal(Locked, list.GetItemText(list.Items[1]));
 
-                LogOn("expert", "secret");
+                Host.LogOn("expert", "secret");
                 Open(host);
                 Assert.Equal(Locked + " is logged on.", host.Find<Label>("labelUser").Text);
             }));
@@ -377,11 +377,6 @@ namespace BelneVel.LogOn.Tests
         {
             host.Hmi(5000);
             return host.ShownPage;
-        }
-
-        private static void LogOn(string name, string password)
-        {
-            Host.Manager.LogonUser(true, name, password, Environment.MachineName);
         }
 
         private static void Select(Host host, int index)

@@ -15,8 +15,6 @@ namespace BelneVel.LogOn.Tests
 {
     public class LogonServiceTests
     {
-        private static readonly string ShortLease = Host.Users.Replace("LeaseSeconds='60'", "LeaseSeconds='1'");
-
         [Fact]
         public void KnownExternalIdIsAnnouncedAfterTheDelayUnknownOneReported()
         {
@@ -83,7 +81,7 @@ namespace BelneVel.LogOn.Tests
             Host.Run(() =>
             {
                 SimulatedRobot robot = new SimulatedRobot();
-                using (Host host = new Host(ShortLease, robot))
+                using (Host host = new Host(Host.ShortLease, robot))
                 {
                     Host.Pump(600);
                     Tick(robot);
@@ -130,13 +128,13 @@ namespace BelneVel.LogOn.Tests
             {
                 using (Host host = new Host())
                 {
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     Host.Manager.LockSystem();
                     Assert.Equal(Page.LogonInfo, host.ShownPage);
                     Host.Manager.LogOff();
                     Assert.Single(host.Messages, m => m.Key == "stateSystemLocked");
 
-                    LogOn("admin", "admin");
+                    Host.LogOn("admin", "admin");
                     Assert.False(host.Sent("stateSystemLocked"));
                     host.Hmi(5002);
                     Assert.Null(host.ShownPage);
@@ -154,11 +152,11 @@ namespace BelneVel.LogOn.Tests
             {
                 using (Host host = new Host())
                 {
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     Assert.Equal(20, host.Window.UserMode);
                     Host.Manager.LogOff();
                     Assert.Equal(0, host.Window.UserMode);
-                    LogOn("admin", "admin");
+                    Host.LogOn("admin", "admin");
                     Assert.Equal(30, host.Window.UserMode);
 
                     Assert.Equal(new[] { "User Operator logged off, user Expert logged on.", "User Expert logged off.", "User Administrator logged on." },
@@ -177,7 +175,7 @@ namespace BelneVel.LogOn.Tests
                 SimulatedRobot robot = new SimulatedRobot();
                 using (Host host = new Host(robot: robot))
                 {
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     robot.ModeOperation = OperationModes.T1andAUT_EXT;
                     Assert.False(Host.Manager.IsLocked);
                     robot.ModeOperation = OperationModes.T1andAUT_EXT;
@@ -203,7 +201,7 @@ namespace BelneVel.LogOn.Tests
                 string users = Host.Users.Replace("'true' AutoLock='WhenTestMode, ", "'false' AutoLock='");
                 using (Host host = new Host(users, robot))
                 {
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     robot.ModeOperation = OperationModes.AUTandCOLLAB;
                     robot.ModeOperation = OperationModes.T1andAUT_EXT;
                     Assert.Equal("expert", Host.Manager.CurrentUser.Name);
@@ -219,7 +217,7 @@ namespace BelneVel.LogOn.Tests
         {
             Host.Run(() =>
             {
-                using (Host host = new Host(ShortLease))
+                using (Host host = new Host(Host.ShortLease))
                 {
                     Host.Pump(1100);
                     Assert.True(TimedOut);
@@ -238,7 +236,7 @@ namespace BelneVel.LogOn.Tests
                 {
                     Assert.Contains(Host.Manager.Authenticators, a => a == host.Service && a.SupportedAuthenticationTypes == AuthenticationTypes.ExternalToken);
                     Assert.Equal(10, host.Window.UserMode);
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     Assert.True(host.Sent("msgLogOnChanged"));
                 }
             });
@@ -250,14 +248,14 @@ namespace BelneVel.LogOn.Tests
             Host.Run(() =>
             {
                 SimulatedRobot robot = new SimulatedRobot();
-                using (Host host = new Host(ShortLease, robot))
+                using (Host host = new Host(Host.ShortLease, robot))
                 {
                     Tick(robot);
                     host.Window.UnloadPlugIn(host.Service);
                     Assert.DoesNotContain(host.Service, Host.Manager.Authenticators);
 
                     Id(robot, "1234");
-                    LogOn("expert", "secret");
+                    Host.LogOn("expert", "secret");
                     robot.ModeOperation = OperationModes.T1andAUT_EXT;
                     robot.ModeOperation = OperationModes.T1andAUT_EXT;
                     Host.Pump(1100);
@@ -298,11 +296,6 @@ namespace BelneVel.LogOn.Tests
         private static bool TimedOut
         {
             get { return (Host.Manager.State & AuthenticationService.AuthenticatorTimedOut) != 0; }
-        }
-
-        private static void LogOn(string name, string password)
-        {
-            Host.Manager.LogonUser(true, name, password, Environment.MachineName);
         }
 
         private static void Tick(SimulatedRobot robot)
