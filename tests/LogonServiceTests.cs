@@ -282,10 +282,13 @@ namespace BelneVel.LogOn.Tests
                 {
                     BlockingCollection<PowerStates> raised = new BlockingCollection<PowerStates>();
                     monitor.PowerStateChangedEvent += (sender, e) => raised.Add(e.PowerState);
+                    monitor.PowerStateChangedEvent += (sender, e) => raised.Add(e.PowerState);
                     Post(monitor.Handle, 0x0400, 8);
                     Post(monitor.Handle, 0x0218, 0x12);
                     Host.Pump();
                     PowerStates state;
+                    Assert.True(raised.TryTake(out state, 2000));
+                    Assert.Equal(PowerStates.ResumingAutomatically, state);
                     Assert.True(raised.TryTake(out state, 2000));
                     Assert.Equal(PowerStates.ResumingAutomatically, state);
                     Assert.False(raised.TryTake(out state, 200));

@@ -73,10 +73,12 @@ namespace BelneVel.LogOn.Service.PowerStateMonitoring
         private void RaisePowerStateChanged(PowerStates powerState)
         {
             PowerStateChangedEventArgs e = new PowerStateChangedEventArgs( powerState );
-            // BeginInvoke runs the handlers on a thread-pool thread, not the window thread.
+            // BeginInvoke runs each handler on a thread-pool thread, not the window thread; it
+            // takes one target only, so every handler is invoked on its own.
             // Handlers must marshal any UI work themselves.
             if( PowerStateChangedEvent != null )
-                PowerStateChangedEvent.BeginInvoke( this, e, null, null );
+                foreach( PowerStateChangedEventHandler handler in PowerStateChangedEvent.GetInvocationList() )
+                    handler.BeginInvoke( this, e, null, null );
         }
         #endregion
 
