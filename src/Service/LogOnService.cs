@@ -473,6 +473,7 @@ namespace BelneVel.LogOn.Service
                 return null;
 
             IntPtr handle = currentProcess.MainWindowHandle;
+            currentProcess.Dispose();
             if (handle == IntPtr.Zero)
                 return null;
 
