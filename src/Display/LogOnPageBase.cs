@@ -155,7 +155,7 @@ namespace BelneVel.LogOn.Display
 					// Any other HmiMP member throws, so a new member needs its own case here.
 					throw new ArgumentOutOfRangeException( "mp", mp, "Undefined ProcId" );
 			}
-			return new SoftKeyButton( buttonText, (short)procID, "", "HMI", userMode );
+			return new SoftKeyButton( buttonText, procID, "", "HMI", userMode );
 		}
 
 		/// <summary>

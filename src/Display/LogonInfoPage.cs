@@ -140,7 +140,7 @@ namespace BelneVel.LogOn.Display
 			{
 				if( AuthenticationManager.Instance.IsDefaultLogonAllowed )
 				{
-					sk.SetButton( 0, CreateSK( LogonDisplay.MP.LogOnDefaultUser,	(short)0) );
+					sk.SetButton( 0, CreateSK( LogonDisplay.MP.LogOnDefaultUser,	0) );
 				}
 
 				if( AuthenticationManager.Instance.AnnouncedUser != null )
@@ -150,7 +150,7 @@ namespace BelneVel.LogOn.Display
 
 				if( AuthenticationManager.Instance.IsInteractivLogonAllowed )
 				{
-					sk.SetButton( 5, CreateSK( LogonDisplay.MP.LogOnInteractiv, (short)0 ) );
+					sk.SetButton( 5, CreateSK( LogonDisplay.MP.LogOnInteractiv, 0 ) );
 				}
 			}
 			else
@@ -160,7 +160,7 @@ namespace BelneVel.LogOn.Display
 					// Slot 0 is left empty when the default user is already logged on.
 					if( !AuthenticationManager.Instance.IsDefaultUser( AuthenticationManager.Instance.CurrentUser ) )
 					{
-						sk.SetButton( 0, CreateSK( LogonDisplay.MP.LogOnDefaultUser, (short)0 ) );
+						sk.SetButton( 0, CreateSK( LogonDisplay.MP.LogOnDefaultUser, 0 ) );
 					}
 				}
 				else
@@ -192,7 +192,7 @@ namespace BelneVel.LogOn.Display
 
 				if( AuthenticationManager.Instance.IsInteractivLogonAllowed )
 				{
-					sk.SetButton( 5, CreateSK( LogonDisplay.MP.LogOnInteractiv, (short)0 ) );
+					sk.SetButton( 5, CreateSK( LogonDisplay.MP.LogOnInteractiv, 0 ) );
 				}
 			}
 

@@ -422,7 +422,7 @@ namespace BelneVel.LogOn.Service
             else
             {
                 // With nobody logged in the user mode falls back to 0.
-                krcModel.UserMode = (short)0;
+                krcModel.UserMode = 0;
             }
         }
 
@@ -466,8 +466,6 @@ namespace BelneVel.LogOn.Service
 
         private Control GetMainWindow()
         {
-            Control mainWindow = null;
-
             Process currentProcess = Process.GetCurrentProcess();
             if (currentProcess == null)
                 return null;
@@ -477,9 +475,7 @@ namespace BelneVel.LogOn.Service
             if (handle == IntPtr.Zero)
                 return null;
 
-            mainWindow = Control.FromHandle(handle);
-
-            return mainWindow;
+            return Control.FromHandle(handle);
         }
 
         private void LockSystem()
