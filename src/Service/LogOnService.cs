@@ -38,7 +38,7 @@ namespace BelneVel.LogOn.Service
         private LogOnMessageHelper messageHelper;
         private BelneVel.KRCModel.Robot.IRobot robot;
         private VariableInfo externalUserIdInfo;
-        private VariableInfo enableUserIdInfo;
+        private VariableInfo externalUserIdWatchDogInfo;
         /// <summary>
         /// Starts one hour in the past so IsValid is false until the first watchdog tick arrives.
         /// </summary>
@@ -79,11 +79,11 @@ namespace BelneVel.LogOn.Service
                     externalUserIdInfo = null;
                 }
 
-                try { enableUserIdInfo = robot.KRLVariables["ExtUserIDWatchDog"]; enableUserIdInfo.Changed += OnWatchDog; }
+                try { externalUserIdWatchDogInfo = robot.KRLVariables["ExtUserIDWatchDog"]; externalUserIdWatchDogInfo.Changed += OnWatchDog; }
                 catch (KRCException e)
                 {
                     Trace.WriteLine("LogonService::OnConnection(): Initialization of ExtUserIDWatchDog failed:" + e.Message);
-                    enableUserIdInfo = null;
+                    externalUserIdWatchDogInfo = null;
                 }
 
 
@@ -438,10 +438,10 @@ namespace BelneVel.LogOn.Service
         {
             AuthenticationManager.Instance.RemoveAuthenticator(this);
 
-            if (enableUserIdInfo != null)
+            if (externalUserIdWatchDogInfo != null)
             {
-                enableUserIdInfo.Changed -= OnWatchDog;
-                enableUserIdInfo = null;
+                externalUserIdWatchDogInfo.Changed -= OnWatchDog;
+                externalUserIdWatchDogInfo = null;
             }
 
             if (externalUserIdInfo != null)
