@@ -309,8 +309,8 @@ namespace BelneVel.LogOn.Display
 
 		protected override void OnCancel()
 		{
-			// only if user or default user is logged on system is unlocked
-			bool isLocked = true;
+			// only if user or default user is logged on the display closes
+			bool keepOpen = true;
 			ILogOnPage page = this.CurrentPage as ILogOnPage;
 			// Cancel stops here when the current page refuses it (its Cancel returns false). When
 			// there is no log-on page, cancelling goes ahead.
@@ -328,17 +328,17 @@ namespace BelneVel.LogOn.Display
 				{
 					if(this.BeforePasswordChangePage == null)
 					{
-						isLocked = false;
+						keepOpen = false;
 					}
 				}
 				else if ((AuthenticationManager.Instance.State & AuthenticationManager.LogOnStates.LoggedOn) != AuthenticationManager.LogOnStates.LoggedOn && AuthenticationManager.Instance.DefaultUser != null)
 				{
-					// If this log-on throws, isLocked stays true. The error is reported and the
+					// If this log-on throws, keepOpen stays true. The error is reported and the
 					// display stays on a state page.
 					AuthenticationManager.Instance.LogonDefaultUser();
 					if (this.BeforePasswordChangePage == null)
 					{
-						isLocked = false;
+						keepOpen = false;
 					}
 				}
 			}
@@ -357,9 +357,8 @@ namespace BelneVel.LogOn.Display
 				if (TraceSwitches.General.TraceError) Trace.Fail("LogonDisplay OnCancel", ex.Message);
 				throw;
 			}
-			// isLocked means the display stays open and shows the page for the current state. It
-			// does not report the system's lock flag.
-			if (!isLocked)
+			// A display that stays open shows the page for the current state.
+			if (!keepOpen)
 			{
 				base.OnCancel();
 			}
@@ -440,16 +439,16 @@ namespace BelneVel.LogOn.Display
 		{
 			// A display name "Module#Key" is looked up in that module's resources. A name with no
 			// '#' is looked up in the KrcSecurity resources. Both parts are trimmed.
-			string[] tmp = ea.DisplayName.Split(new char[] { '#' }, 2);
-			if (tmp.Length == 2)
+			string[] splittedName = ea.DisplayName.Split(new char[] { '#' }, 2);
+			if (splittedName.Length == 2)
 			{
-				LanguageResources lr = new LanguageResources(tmp[0].Trim());
-				ea.DisplayName = lr.GetString(tmp[1].Trim());
+				LanguageResources lr = new LanguageResources(splittedName[0].Trim());
+				ea.DisplayName = lr.GetString(splittedName[1].Trim());
 			}
 			else
 			{
 				LanguageResources lr = new LanguageResources("KrcSecurity");
-				ea.DisplayName = lr.GetString(tmp[0].Trim());
+				ea.DisplayName = lr.GetString(splittedName[0].Trim());
 			}
 		}
 
